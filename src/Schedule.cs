@@ -39,14 +39,14 @@ namespace DorroVio
             DateTime dt = DateTime.Now;
             // Date and time are kept as yyyyMMdd and HHmmss integers, so comparing them as numbers
             // orders them in time.
-            iDate = Convert.ToInt32(dt.ToString("yyyyMMdd"));
-            iTime = Convert.ToInt32(dt.ToString("HHmmss"));
+            iDate = Convert.ToInt32(dt.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
+            iTime = Convert.ToInt32(dt.ToString("HHmmss", CultureInfo.InvariantCulture));
         }
         protected void GetDateTime(TimeSpan ts, out int iDate, out int iTime)
         {
             DateTime dt = DateTime.Now.Add(ts);
-            iDate = Convert.ToInt32(dt.ToString("yyyyMMdd"));
-            iTime = Convert.ToInt32(dt.ToString("HHmmss"));
+            iDate = Convert.ToInt32(dt.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
+            iTime = Convert.ToInt32(dt.ToString("HHmmss", CultureInfo.InvariantCulture));
         }
         protected void SetReLoadTime()
         {
@@ -54,8 +54,8 @@ namespace DorroVio
         }
         protected void SetReLoadTime_F(DateTime dt)
         {
-            _OkDate = Convert.ToInt32(dt.ToString("yyyyMMdd"));
-            _OkTime = Convert.ToInt32(dt.ToString("HHmmss"));
+            _OkDate = Convert.ToInt32(dt.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
+            _OkTime = Convert.ToInt32(dt.ToString("HHmmss", CultureInfo.InvariantCulture));
         }
 
         protected virtual bool NeedReLoad()
@@ -199,9 +199,10 @@ namespace DorroVio
             }
 
             // A line count that does not match the header is treated as a broken file. It raises
-            // an error instead of falling back to a reload.
+            // an error and removes the file, so the next load falls back to a reload.
             if (iCount != Datas.Length - 1)
             {
+                System.IO.File.Delete(sFile);
                 throw new Exception(string.Format("讀取失敗:檔案筆數錯誤:{0}/{1}", Datas.Length - 1, iCount));
             }
 
@@ -220,16 +221,13 @@ namespace DorroVio
                 Data.Add(Cls);
                 if (Cls == null)
                 {
+                    System.IO.File.Delete(sFile);
                     throw new Exception(string.Format("讀取失敗:檔案格式錯誤:[{0}]", Datas[i]));
                 }
             }
 
             //原子判斷
-            List<T> tmp = _data;
             _data = Data;
-            // The old list is cleared only after the swap. A caller still holding the old list
-            // from a find would see it emptied.
-            tmp.Clear();
             return true;
         }
         /// <summary>
@@ -311,6 +309,7 @@ namespace DorroVio
         {
             _data = new List<T>();
             UpdateThread = new Thread(update);
+            UpdateThread.IsBackground = true;
         }
         ~Memory()
         {
@@ -340,12 +339,7 @@ namespace DorroVio
                 SetReLoadTime();
                 List<T> Data = new List<T>();
                 OnReload(Data);
-                List<T> oData = _data;
                 _data = Data;  //原子判斷
-                // The previous list is emptied after the swap, so lists returned earlier by
-                // FindAll are separate copies but any held reference to the old list ends up
-                // empty.
-                oData.Clear();
             }
         }
         protected void update()
@@ -357,7 +351,13 @@ namespace DorroVio
                 Thread.Sleep(1000);
                 if (NeedReLoad())
                 {
-                    ReloadNow();
+                    try
+                    {
+                        ReloadNow();
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         }

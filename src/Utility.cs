@@ -56,7 +56,7 @@ namespace DorroVio
         }
         public static string GetNowDateTime()
         {
-            return (DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+            return (DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture));
         }
         public static DateTime ParseDateTime(string sDate)
         {

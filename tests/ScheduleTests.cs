@@ -16,6 +16,12 @@ namespace DorroVio.Tests
 
     public class ScheduleTests : IDisposable
     {
+        private class ProbeMemory : Memory<Item>
+        {
+            public ProbeMemory() : base(MemResetTypes.Cycle, 1) { }
+            public bool IsBackground { get { return UpdateThread.IsBackground; } }
+        }
+
         private readonly string _Dir = Path.Combine(Path.GetTempPath(), "DorroVio." + Guid.NewGuid().ToString("N"));
         private string CacheFile { get { return Path.Combine(_Dir, "cache.txt"); } }
         private List<Item> Source = new List<Item> { new Item { Id = 1, Name = "alpha" }, new Item { Id = 2, Name = "beta" } };
@@ -89,6 +95,22 @@ namespace DorroVio.Tests
             Assert.Equal(new[] { "cached", "file" }, Names(NewMemFile(MemResetTypes.Cycle, 10000), out ErrMessage));
             Assert.Equal("", ErrMessage);
             Assert.Equal(0, Reloads);
+
+            // Under a culture with another calendar, a file written by this process still reads back as fresh.
+            AwayFromMidnight();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
+            try
+            {
+                File.Delete(CacheFile);
+                Names(NewMemFile(MemResetTypes.SetTime, 0), out ErrMessage);
+                Assert.Equal(new[] { "alpha", "beta" }, Names(NewMemFile(MemResetTypes.SetTime, 0), out ErrMessage));
+                Assert.Equal(1, Reloads);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -99,6 +121,25 @@ namespace DorroVio.Tests
             Assert.Equal(new[] { "alpha", "beta" }, Names(NewMemFile(MemResetTypes.Cycle, 10000), out ErrMessage));
             Assert.Equal(1, Reloads);
             Assert.Equal(new[] { "1|alpha", "2|beta" }, File.ReadAllLines(CacheFile).Skip(1));
+
+            // A newer file read once the cycle has passed leaves whole the list that a find is still reading.
+            WriteCache(2, DateTime.Now, "7|cached", "8|file");
+            MemFile<Item> mem = NewMemFile(MemResetTypes.Cycle, 1);
+            Names(mem, out ErrMessage);
+            List<Item> found = mem.FindAll(x =>
+            {
+                if (x.Id == 7)
+                {
+                    Thread.Sleep(2100);
+                    WriteCache(1, DateTime.Now, "9|newer");
+                    string sInner;
+                    mem.LoadData(out sInner);
+                }
+                return true;
+            }, out ErrMessage);
+            Assert.Equal(2, found.Count);
+            Assert.Equal(new[] { "newer" }, Names(mem, out ErrMessage));
+            Assert.Equal(1, Reloads);
         }
 
         [Fact]
@@ -124,14 +165,21 @@ namespace DorroVio.Tests
         public void MemFile_BrokenFilesReportOrFallBack()
         {
             string ErrMessage;
+            // A broken file is reported, and the next load falls back to the source and rewrites it.
             WriteCache(3, DateTime.Now, "7|cached");
-            Assert.Empty(Names(NewMemFile(MemResetTypes.Cycle, 10000), out ErrMessage));
+            MemFile<Item> mem = NewMemFile(MemResetTypes.Cycle, 10000);
+            Assert.Empty(Names(mem, out ErrMessage));
             Assert.StartsWith("讀取失敗:檔案筆數錯誤", ErrMessage);
+            Assert.Equal(0, Reloads);
+            Assert.Equal(new[] { "alpha", "beta" }, Names(mem, out ErrMessage));
+            Assert.Equal(new[] { "1|alpha", "2|beta" }, File.ReadAllLines(CacheFile).Skip(1));
 
             WriteCache(1, DateTime.Now, "not a record");
-            Assert.Empty(Names(NewMemFile(MemResetTypes.Cycle, 10000), out ErrMessage));
+            mem = NewMemFile(MemResetTypes.Cycle, 10000);
+            Assert.Empty(Names(mem, out ErrMessage));
             Assert.StartsWith("讀取失敗:檔案格式錯誤", ErrMessage);
-            Assert.Equal(0, Reloads);
+            Assert.Equal(2, Names(mem, out ErrMessage).Count);
+            Assert.Equal(2, Reloads);
 
             File.WriteAllText(CacheFile, "");
             Assert.Equal(2, Names(NewMemFile(MemResetTypes.Cycle, 10000), out ErrMessage).Count);
@@ -139,7 +187,7 @@ namespace DorroVio.Tests
             File.WriteAllLines(CacheFile, new[] { "Counts=1;LastTime=now", "7|cached" });
             Assert.Equal(2, Names(NewMemFile(MemResetTypes.Cycle, 10000), out ErrMessage).Count);
             Assert.Equal("", ErrMessage);
-            Assert.Equal(2, Reloads);
+            Assert.Equal(4, Reloads);
         }
 
         [Fact]
@@ -171,18 +219,31 @@ namespace DorroVio.Tests
         [Fact]
         public void Memory_ReloadsFromItsThreadUntilStopped()
         {
-            Memory<Item> mem = new Memory<Item>(MemResetTypes.Cycle, 1);
+            ProbeMemory mem = new ProbeMemory();
             mem.OnReload += delegate (List<Item> Data) { Interlocked.Increment(ref Reloads); Data.AddRange(Source); };
             mem.ReloadNow();
             Assert.Equal("beta", mem.Find(x => x.Id == 2).Name);
-            Assert.Equal(2, mem.FindAll(x => true).Count);
+            // A reload while a find is still reading leaves that find's list whole.
+            Assert.Equal(2, mem.FindAll(x => { if (Reloads == 1) mem.ReloadNow(); return true; }).Count);
+            // The update thread must not keep the process alive when Stop is never called.
+            Assert.True(mem.IsBackground);
 
             mem.Start();
-            for (int i = 0; i < 50 && Reloads == 1; i++)
+            for (int i = 0; i < 50 && Reloads == 2; i++)
             {
                 Thread.Sleep(100);
             }
-            Assert.True(Reloads > 1);
+            Assert.True(Reloads > 2);
+
+            // A failing source keeps the last data and the thread going.
+            Source = null;
+            int iFailed = Reloads;
+            for (int i = 0; i < 50 && Reloads <= iFailed + 1; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(Reloads > iFailed + 1);
+            Assert.Equal("beta", mem.Find(x => x.Id == 2).Name);
 
             mem.Stop();
             Thread.Sleep(1500);
